@@ -781,4 +781,15 @@ namespace BkLiteServer
             Console.ForegroundColor = ConsoleColor.White;
         }
     }
+
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            System.Windows.Forms.Application.Run(new MainForm());
+        }
+    }
 }

@@ -79,7 +79,7 @@ namespace BkLiteServer
             }
             catch (Exception ex)
             {
-                BkLogger.Logger.Instance.WriteLog(BkLogger.enumLoggerType.WARN, "DequeueProc : " + ex.Message);
+                BkLogger.Logger.Instance.WriteLog(0, "DequeueProc : " + ex.Message);
             }
         }
         private void ClearConcurrentQueue(ConcurrentQueue<BkClientHandler> conQueue)
