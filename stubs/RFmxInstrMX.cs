@@ -23,7 +23,7 @@ namespace NationalInstruments.RFmx.InstrMX
         {
             if (closed)
             {
-                throw new ObjectDisposedException("RFmxInstrMX", "the instrument session is closed");
+                throw new InvalidOperationException("the instrument session is closed.");
             }
         }
 
