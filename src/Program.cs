@@ -554,6 +554,7 @@ namespace BkLiteServer
         {
             bool ok = true;
             string errmsg = "";
+            IsTestSuccess = false;
             try
             {
                 if (!BkWlanAnalyzer.Instance.GetConnectionOption() || (BkWlanAnalyzer.Instance.GetConnectionOption() && !BkWlanAnalyzer.Instance.GetConnected()))

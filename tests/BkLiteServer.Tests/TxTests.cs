@@ -104,6 +104,7 @@ namespace BkLiteServer.Tests
             {
                 Assert.Equal("OK\n", station.Ask(Tx("11AG", 2412, "1,1,1")));
                 Assert.Equal("NG\n", station.Ask("FETCH_,"));
+                Assert.Equal("OK\n", station.Ask("CMDRUN,WIFI_TX"));
 
                 BkWlanAnalyzer.Instance.SetConfig("", false);
                 try
