@@ -8,8 +8,6 @@ namespace NationalInstruments.RFmx.InstrMX
     {
         internal RFmxWlanMX wlan;
         bool closed;
-        string frequencyReferenceSource;
-        double frequencyReferenceFrequency;
 
         public RFmxInstrMX(string resourceName, string optionString)
         {
@@ -29,9 +27,8 @@ namespace NationalInstruments.RFmx.InstrMX
 
         public void ConfigureFrequencyReference(string selectorString, string source, double frequency)
         {
+            // the stand-in has one clock; the call only needs an open session
             CheckOpen();
-            frequencyReferenceSource = source;
-            frequencyReferenceFrequency = frequency;
         }
 
         public void Close()
