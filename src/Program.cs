@@ -226,8 +226,8 @@ namespace BkLiteServer
                     valid = false;
                     break;
                 }
-                strParam[i] = data.Substring(st, ed - st);
-                if (i != 14) if (strParam[i] == "")
+                strParam[i] = (ed > st) ? data.Substring(st, ed - st) : null;
+                if (i != 14) if (strParam[i] == null)
                     {
                         valid = false;
                         break;

@@ -48,6 +48,9 @@ namespace BkLiteServer.Tests
             {
                 Assert.Equal("OK\n", station.Ask(Rx("any.txt", 1)));
                 Assert.Equal("NG,bandwidth is null!\n", station.Ask("CONFIG,WIFI_RX,11AG,20"));
+                // an empty centre frequency counts as missing, and the connection stays usable
+                Assert.Equal("NG,bandwidth is null!\n", station.Ask("CONFIG,WIFI_RX,11AG,20,wave.txt,,-50,2,1,1,5,0,0,0,1,0"));
+                Assert.Equal("OK\n", station.Ask(Rx("any.txt", 1)));
             }
         }
 

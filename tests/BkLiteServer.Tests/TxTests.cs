@@ -26,6 +26,10 @@ namespace BkLiteServer.Tests
             {
                 Assert.Equal("OK\n", station.Ask(Tx("11AG", 2412, "1,1,1")));
                 Assert.Equal("NG,averaging count is null!\n", station.Ask("CONFIG,WIFI_TX,11AG,20"));
+                // an empty field counts as a missing one, and the connection stays usable
+                Assert.Equal("NG,averaging count is null!\n", station.Ask("CONFIG,WIFI_TX,11AG,,none,5180,0,1,1,1,0,1,1,1,1,0"));
+                Assert.Equal("NG,averaging count is null!\n", station.Ask("CONFIG,WIFI_TX,11AG,20,none,5180,0,1,1,1,0,1,1,1,,0"));
+                Assert.Equal("OK\n", station.Ask(Tx("11AG", 2412, "1,1,1")));
             }
         }
 
