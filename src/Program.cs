@@ -236,103 +236,112 @@ namespace BkLiteServer
             }
             strParam[15] = data.Substring(st);
 
-            if (strParam[1] == "WIFI_TX")
+            try
             {
-                this.wlanConfig.type = strParam[1];
-                this.wlanConfig.standard = GetStandard(strParam[2]);
-                if (strParam[3] != null) wlanConfig.channelBandwidth = Double.Parse(strParam[3]) * 1e6;
-                else
+                if (strParam[1] == "WIFI_TX")
                 {
-                    errorMsg = "bandwidth is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
+                    this.wlanConfig.type = strParam[1];
+                    this.wlanConfig.standard = GetStandard(strParam[2]);
+                    if (strParam[3] != null) wlanConfig.channelBandwidth = Double.Parse(strParam[3]) * 1e6;
+                    else
+                    {
+                        errorMsg = "bandwidth is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[5] != null) wlanConfig.centerFrequency = Double.Parse(strParam[5]) * 1e6;
+                    else
+                    {
+                        errorMsg = "center frequency is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[6] != null) wlanConfig.referenceLevel = Double.Parse(strParam[6]);
+                    else
+                    {
+                        errorMsg = "reference level is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[7] != null)
+                    {
+                        var freq = ((int)Double.Parse(strParam[5])).ToString();
+                        double tempLoss = GetVsALoss(freq);
+                        wlanConfig.loss = Double.Parse(strParam[7]) + tempLoss;
+                        SaveLog("loss = " + strParam[7] + ", internal loss=" + tempLoss);
+                    }
+                    if (strParam[8] != null) wlanConfig.EvmOption = (int)Int32.Parse(strParam[8]);
+                    if (strParam[9] != null) wlanConfig.captureLength = Double.Parse(strParam[9]) / 1000.0;
+                    this.wlanConfig.UsePower = (strParam[11] == "1") ? true : false;
+                    this.wlanConfig.UseEvm = (strParam[12] == "1") ? true : false;
+                    this.wlanConfig.UseMask = (strParam[13] == "1") ? true : false;
+                    if (strParam[14] != null) wlanConfig.averagingCount = (int)Int32.Parse(strParam[14]);
+                    else
+                    {
+                        errorMsg = "averaging count is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
                 }
-                if (strParam[5] != null) wlanConfig.centerFrequency = Double.Parse(strParam[5]) * 1e6;
-                else
+                else if (strParam[1] == "WIFI_RX")
                 {
-                    errorMsg = "center frequency is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[6] != null) wlanConfig.referenceLevel = Double.Parse(strParam[6]);
-                else
-                {
-                    errorMsg = "reference level is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[7] != null)
-                {
-                    var freq = ((int)Double.Parse(strParam[5])).ToString();
-                    double tempLoss = GetVsALoss(freq);
-                    wlanConfig.loss = Double.Parse(strParam[7]) + tempLoss;
-                    SaveLog("loss = " + strParam[7] + ", internal loss=" + tempLoss);
-                }
-                if (strParam[8] != null) wlanConfig.EvmOption = (int)Int32.Parse(strParam[8]);
-                if (strParam[9] != null) wlanConfig.captureLength = Double.Parse(strParam[9]) / 1000.0;
-                this.wlanConfig.UsePower = (strParam[11] == "1") ? true : false;
-                this.wlanConfig.UseEvm = (strParam[12] == "1") ? true : false;
-                this.wlanConfig.UseMask = (strParam[13] == "1") ? true : false;
-                if (strParam[14] != null) wlanConfig.averagingCount = (int)Int32.Parse(strParam[14]);
-                else
-                {
-                    errorMsg = "averaging count is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
+                    this.sgConfig.type = strParam[1];
+                    this.sgConfig.standard = GetStandard(strParam[2]);
+                    if (strParam[3] != null) sgConfig.channelBandwidth = Double.Parse(strParam[3]) * 1e6;
+                    else
+                    {
+                        errorMsg = "bandwidth is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[4] != null) sgConfig.RxFileName = strParam[4];
+                    else
+                    {
+                        errorMsg = "Rf file name is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[5] != null) sgConfig.centerFrequency = Double.Parse(strParam[5]) * 1e6;
+                    else
+                    {
+                        errorMsg = "center frequency is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[6] != null) sgConfig.power = Double.Parse(strParam[6]);
+                    else
+                    {
+                        errorMsg = "power is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[7] != null)
+                    {
+                        var freq = ((int)Double.Parse(strParam[5])).ToString();
+                        double tempLoss = GetVsGLoss(freq);
+                        sgConfig.loss = Double.Parse(strParam[7]) + tempLoss;
+                        SaveLog("loss = " + strParam[7] + ", internal loss=" + tempLoss);
+                    }
+                    else
+                    {
+                        errorMsg = "loss is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
+                    if (strParam[10] != null) sgConfig.packetCount = (int)Int32.Parse(strParam[10]);
+                    else
+                    {
+                        errorMsg = "bandwidth is null!";
+                        SaveLog(errorMsg);
+                        valid = false;
+                    }
                 }
             }
-            else if (strParam[1] == "WIFI_RX")
+            catch (Exception ex)
             {
-                this.sgConfig.type = strParam[1];
-                this.sgConfig.standard = GetStandard(strParam[2]);
-                if (strParam[3] != null) sgConfig.channelBandwidth = Double.Parse(strParam[3]) * 1e6;
-                else
-                {
-                    errorMsg = "bandwidth is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[4] != null) sgConfig.RxFileName = strParam[4];
-                else
-                {
-                    errorMsg = "Rf file name is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[5] != null) sgConfig.centerFrequency = Double.Parse(strParam[5]) * 1e6;
-                else
-                {
-                    errorMsg = "center frequency is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[6] != null) sgConfig.power = Double.Parse(strParam[6]);
-                else
-                {
-                    errorMsg = "power is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[7] != null)
-                {
-                    var freq = ((int)Double.Parse(strParam[5])).ToString();
-                    double tempLoss = GetVsGLoss(freq);
-                    sgConfig.loss = Double.Parse(strParam[7]) + tempLoss;
-                    SaveLog("loss = " + strParam[7] + ", internal loss=" + tempLoss);
-                }
-                else
-                {
-                    errorMsg = "loss is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
-                if (strParam[10] != null) sgConfig.packetCount = (int)Int32.Parse(strParam[10]);
-                else
-                {
-                    errorMsg = "bandwidth is null!";
-                    SaveLog(errorMsg);
-                    valid = false;
-                }
+                errorMsg = ex.Message;
+                SaveLog(errorMsg);
+                valid = false;
             }
 
             if (valid) SendAck("OK\n");
@@ -433,6 +442,13 @@ namespace BkLiteServer
                             }
                             SaveLog(" Fetch 종료");
                             mainWindow.UpdateLabel(DevicePort, "Ready");
+                        }
+                        catch (Exception ex)
+                        {
+                            SaveLog(ex.Message);
+                        }
+                        finally
+                        {
                             if (mainWindow.config.UseDualPort)
                             {
                                 BkWlanAnalyzer.semaphore.Release();
@@ -442,10 +458,6 @@ namespace BkLiteServer
                                 MainForm.semaphore.Release();
                             }
                             SaveLog("semaphore released.");
-                        }
-                        catch (Exception ex)
-                        {
-                            SaveLog(ex.Message);
                         }
                         break;
                     }
@@ -515,7 +527,14 @@ namespace BkLiteServer
                                 SaveLog("Rx Timer started.");
                                 mainWindow.DeviceUseClientNumber = DevicePort;
                             }
-                            else
+                        }
+                        catch (Exception ex)
+                        {
+                            SaveLog(ex.Message);
+                        }
+                        finally
+                        {
+                            if (!ok || sgConfig.packetCount != -1)
                             {
                                 if (mainWindow.config.UseDualPort)
                                 {
@@ -528,10 +547,6 @@ namespace BkLiteServer
                                 SaveLog("semaphore released.");
                                 mainWindow.UpdateLabel(DevicePort, "Ready");
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            SaveLog(ex.Message);
                         }
                         break;
                     }

@@ -107,6 +107,8 @@ namespace NationalInstruments.ModularInstruments.NIRfsg
         public double SignalBandwidth { get; set; }
         public bool IsWaveformRepeatCountFinite { get; set; }
         public int WaveformRepeatCount { get; set; } = 1;
+        public double[] IData { get; private set; }
+        public double[] QData { get; private set; }
 
         public void AllocateWaveform(string waveformName, int sizeInSamples)
         {
@@ -124,6 +126,8 @@ namespace NationalInstruments.ModularInstruments.NIRfsg
                 throw new ArgumentException("I and Q data differ in length.");
             }
             written[waveformName] = iData.Length;
+            IData = iData;
+            QData = qData;
         }
 
         public void ClearWaveform(string waveformName)

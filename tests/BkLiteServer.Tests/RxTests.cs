@@ -12,13 +12,13 @@ namespace BkLiteServer.Tests
         // the folder the generator reads, by the code's own expression
         static readonly string WaveformDir = Path.GetFullPath(Environment.CurrentDirectory + "\\waveform");
 
-        // line 1 the IQ rate (1 kHz), line 2 the sample count, then I and Q one a line
+        // line 1 the IQ rate (1 kHz), line 2 the sample count, then I and Q one a line: sample n is (n, -n)
         static string Waveform(string name, int samples)
         {
             var text = new StringBuilder("1000\n" + samples + "\n");
-            for (int i = 0; i < samples; i++)
+            for (int i = 1; i <= samples; i++)
             {
-                text.Append("0.5\n-0.5\n");
+                text.Append(i + "\n" + -i + "\n");
             }
             Directory.CreateDirectory(WaveformDir);
             File.WriteAllText(Path.Combine(WaveformDir, name), text.ToString());
@@ -50,6 +50,8 @@ namespace BkLiteServer.Tests
                 Assert.Equal("NG,bandwidth is null!\n", station.Ask("CONFIG,WIFI_RX,11AG,20"));
                 // an empty centre frequency counts as missing, and the connection stays usable
                 Assert.Equal("NG,bandwidth is null!\n", station.Ask("CONFIG,WIFI_RX,11AG,20,wave.txt,,-50,2,1,1,5,0,0,0,1,0"));
+                // so does a field that is not a number
+                Assert.StartsWith("NG,", station.Ask("CONFIG,WIFI_RX,11AG,20,wave.txt,abc,-50,2,1,1,5,0,0,0,1,0"));
                 Assert.Equal("OK\n", station.Ask(Rx("any.txt", 1)));
             }
         }
@@ -97,6 +99,8 @@ namespace BkLiteServer.Tests
                 Assert.Equal(5180e6, generator.RF.Frequency);
                 Assert.Equal(-45.0, generator.RF.PowerLevel, 6);
                 Assert.Equal(1000.0, generator.Arb.IQRate);
+                // every IQ pair of the file, from the first to the last
+                Assert.Equal(new[] { 1.0, -1.0, 100.0, -100.0 }, new[] { generator.Arb.IData[0], generator.Arb.QData[0], generator.Arb.IData[99], generator.Arb.QData[99] });
                 Assert.Equal(RfsgGenerationStatus.InProgress, generator.CheckGenerationStatus());
 
                 Assert.Equal("OK\n", station.Ask("CMDSTOP,"));

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using mcl_SolidStateSwitch_NET45;
 using NationalInstruments.RFmx.InstrMX;
 using Xunit;
 
@@ -29,6 +30,8 @@ namespace BkLiteServer.Tests
                 // an empty field counts as a missing one, and the connection stays usable
                 Assert.Equal("NG,averaging count is null!\n", station.Ask("CONFIG,WIFI_TX,11AG,,none,5180,0,1,1,1,0,1,1,1,1,0"));
                 Assert.Equal("NG,averaging count is null!\n", station.Ask("CONFIG,WIFI_TX,11AG,20,none,5180,0,1,1,1,0,1,1,1,,0"));
+                // so does a field that is not a number
+                Assert.StartsWith("NG,", station.Ask("CONFIG,WIFI_TX,11AG,abc,none,5180,0,1,1,1,0,1,1,1,1,0"));
                 Assert.Equal("OK\n", station.Ask(Tx("11AG", 2412, "1,1,1")));
             }
         }
@@ -90,11 +93,27 @@ namespace BkLiteServer.Tests
         }
 
         [Fact]
-        public void Run_SetsTheSwitchToTheStationsPort()
+        public void Run_SetsTheSwitchToTheStationsPort_AndFreesTheInstrumentWhenTheSwitchFails()
         {
             Server.Form.SetSwitch(1);
             using (var station = new Station(5))
             {
+                station.Ask(Tx("11AG", 2412, "1,0,0"));
+                Assert.Equal("OK\n", station.Ask("CMDRUN,WIFI_TX"));
+
+                // a switch that does not answer: both runs fail, and neither keeps the instrument
+                SolidStateSwitch connected = Server.Form.RFSwitch;
+                Server.Form.RFSwitch = new SolidStateSwitch();
+                try
+                {
+                    Assert.StartsWith("NG,", station.Ask("CMDRUN,WIFI_TX"));
+                    station.Ask(Server.Config("WIFI_RX", "11AG", "any.txt", 5180, -50, 2, 1, "0,0,0"));
+                    Assert.StartsWith("NG,", station.Ask("CMDRUN,WIFI_RX"));
+                }
+                finally
+                {
+                    Server.Form.RFSwitch = connected;
+                }
                 station.Ask(Tx("11AG", 2412, "1,0,0"));
                 Assert.Equal("OK\n", station.Ask("CMDRUN,WIFI_TX"));
             }

@@ -46,6 +46,7 @@ namespace BkLiteServer
                         DateTime dtNow = DateTime.Now;
                         TimeSpan timeoutVal = new TimeSpan(0, 0, mainWindow.config.WaitingTimeout);
                         mainWindow.UpdateLabel(client.DevicePort, "Waiting..");
+                        bool timedOut = false;
                         while (true)
                         {
 
@@ -62,10 +63,13 @@ namespace BkLiteServer
                                 client.SaveLog(strErrorMessage);
                                 client.SendAck(string.Format("NG,{0}\n", strErrorMessage));
                                 mainWindow.UpdateLabel(client.DevicePort, "Ready");
-                                return;
+                                timedOut = true;
+                                break;
                             }
                             Thread.Sleep(1);
                         }
+                        if (timedOut)
+                            continue;
                         SetDeviceOccupied(true);
                         client.SaveLog("Ready");
                     }

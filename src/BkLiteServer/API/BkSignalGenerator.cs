@@ -86,10 +86,10 @@ namespace BkLiteServer
                 double powerdb = -1.5;
                 double[] I = new double[iqLineNumberMinusOne],
                           Q = new double[iqLineNumberMinusOne];
-                for (int row = 1; row < iqLineNumberMinusOne; row++)
+                for (int row = 0; row < iqLineNumberMinusOne; row++)
                 {
-                    I[row] = double.Parse(iqLines[row * 2]);
-                    Q[row] = double.Parse(iqLines[row * 2 + 1]);
+                    I[row] = double.Parse(iqLines[row * 2 + 2]);
+                    Q[row] = double.Parse(iqLines[row * 2 + 3]);
                 }
                 #endregion
 
