@@ -270,12 +270,12 @@ namespace BkLiteServer
                         wlanConfig.loss = Double.Parse(strParam[7]) + tempLoss;
                         SaveLog("loss = " + strParam[7] + ", internal loss=" + tempLoss);
                     }
-                    if (strParam[8] != null) wlanConfig.EvmOption = (int)Int32.Parse(strParam[8]);
+                    if (strParam[8] != null) wlanConfig.EvmOption = Int32.Parse(strParam[8]);
                     if (strParam[9] != null) wlanConfig.captureLength = Double.Parse(strParam[9]) / 1000.0;
                     this.wlanConfig.UsePower = (strParam[11] == "1") ? true : false;
                     this.wlanConfig.UseEvm = (strParam[12] == "1") ? true : false;
                     this.wlanConfig.UseMask = (strParam[13] == "1") ? true : false;
-                    if (strParam[14] != null) wlanConfig.averagingCount = (int)Int32.Parse(strParam[14]);
+                    if (strParam[14] != null) wlanConfig.averagingCount = Int32.Parse(strParam[14]);
                     else
                     {
                         errorMsg = "averaging count is null!";
@@ -328,7 +328,7 @@ namespace BkLiteServer
                         SaveLog(errorMsg);
                         valid = false;
                     }
-                    if (strParam[10] != null) sgConfig.packetCount = (int)Int32.Parse(strParam[10]);
+                    if (strParam[10] != null) sgConfig.packetCount = Int32.Parse(strParam[10]);
                     else
                     {
                         errorMsg = "bandwidth is null!";
