@@ -80,7 +80,7 @@ namespace BkLiteServer
 
                 string[] iqLines = File.ReadAllLines(iqFile);
                 sampleRate = double.Parse(iqLines[0]);
-                int iqLineNumberMinusOne = (int)(iqLines.Length / 2 - 1);
+                int iqLineNumberMinusOne = iqLines.Length / 2 - 1;
                 if (iqLineNumberMinusOne == 0)
                     throw new ArgumentException("Waveform file contains no data", iqFile);
                 double powerdb = -1.5;
@@ -99,11 +99,10 @@ namespace BkLiteServer
                     return false;
                 }
 
-                string resourceId = this.ResourceName;
                 #region initiate RFSG
                 try
                 {
-                    _rfsgSession = new NIRfsg(resourceId, true, true);
+                    _rfsgSession = new NIRfsg(this.ResourceName, true, true);
                     bRFSgOccupied = true;
                 }
                 catch (Exception ex)
