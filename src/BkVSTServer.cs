@@ -67,20 +67,18 @@ namespace BkLiteServer
                     break;
                 }
 
-                IPEndPoint devicePort = (IPEndPoint)listener.LocalEndPoint as IPEndPoint;
-                int client_idx = devicePort.Port - PORT_BASE;
+                int client_idx = hostPort.Port - PORT_BASE;
                 clientHandler[client_idx].SetClient(connSock, mainWindow.VSGCalTable, mainWindow.VSACalTable);
 
-                Task<bool> task = Task.Factory.StartNew(() => { return ConnectionProc(clientHandler[client_idx]); });
+                Task.Factory.StartNew(() => { return ConnectionProc(clientHandler[client_idx]); });
 
                 Thread.Sleep(1);
             }
             BkLogger.Logger.Instance.WriteLog(0, hostPort.Port.ToString() + "Listener thread ended.");
         }
 
-        private bool ConnectionProc(Object obj)
+        private bool ConnectionProc(BkClientHandler clientHandler)
         {
-            BkClientHandler clientHandler = (BkClientHandler)obj;
             bool ret = true;
 
             BkLogger.Logger.Instance.WriteLog(0, "#" + clientHandler.DevicePort.ToString() + " Client thread started.");
@@ -135,8 +133,7 @@ namespace BkLiteServer
                                 BkLogger.Logger.Instance.WriteLog(device_no, "packet parsing error !" + receivedMessage);
                                 break;
                             }
-                            string[] splitted = receivedMessage.Split(',');
-                            string cmd = splitted[1];
+                            string cmd = command[1];
                             clientHandler.CmdType = cmd;
                             clientHandler.Run(cmd);
                         }
